@@ -1,0 +1,343 @@
+/*
+ * Stand-in for CalveVia.dll, the native library that links a PC to handheld devices ("targets").
+ * Neither the library nor the devices can be had here: each device is a folder below the folder
+ * named by the environment variable CALVEVIA_TARGETS (else ./targets), and each service does its
+ * work on that folder. stubs/stubs.targets builds it with gcc beside the tests and the example.
+ */
+#define _GNU_SOURCE
+#include <dirent.h>
+#include <errno.h>
+#include <ftw.h>
+#include <limits.h>
+#include <stdarg.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+#include <sys/statvfs.h>
+#include <time.h>
+#include <unistd.h>
+
+#define CALVEVIA_BASECODE 0xCA10000
+enum {
+    CALVEVIA_SUCCESS = 0,
+    CALVEVIA_FAILURE = 1,
+    CALVEVIA_STATUS_NOT_INITIALIZED = CALVEVIA_BASECODE + 0x3,
+    CALVEVIA_STATUS_NULL_ARG = CALVEVIA_BASECODE + 0x4,
+    CALVEVIA_STATUS_INVALID_ARG = CALVEVIA_BASECODE + 0x5,
+    CALVEVIA_LOG_DATANOTAVAILABLE = CALVEVIA_BASECODE + 0x13,
+    CALVEVIA_BAD_BTIL_CONNECTION = CALVEVIA_BASECODE + 0x14,
+    CALVEVIA_BAD_GW_CONNECTION = CALVEVIA_BASECODE + 0x16,
+    CALVEVIA_MODULE_MODULENOTFOUND = CALVEVIA_BASECODE + 0x17,
+    CALVEVIA_MODULE_UNINSTALLATIONFAILED = CALVEVIA_BASECODE + 0x18,
+    CALVEVIA_MODULE_REGISTERMODULE_FAILED = CALVEVIA_BASECODE + 0x1B,
+    CALVEVIA_BAD_PCFILEORFOLDERPATH = CALVEVIA_BASECODE + 0x1F,
+    CALVEVIA_MODULE_PACKAGEEXTRACTIONFAILED = CALVEVIA_BASECODE + 0x20,
+    CALVEVIA_FILE_BAD_TARGETFILETPATH = CALVEVIA_BASECODE + 0x21,
+    CALVEVIA_FILE_BAD_TARGETFOLDERTPATH = CALVEVIA_BASECODE + 0x23,
+    CALVEVIA_FILE_BAD_PCFILETPATH = CALVEVIA_BASECODE + 0x24,
+    CALVEVIA_FILE_BAD_PCFOLDERPATH = CALVEVIA_BASECODE + 0x25,
+    CALVEVIA_FILE_TARGETFILE_ALREADYEXIST = CALVEVIA_BASECODE + 0x26,
+    CALVEVIA_FILE_TARGETFOLDER_ALREADYEXIST = CALVEVIA_BASECODE + 0x27,
+    CALVEVIA_TARGET_NOT_CONNECTED = CALVEVIA_BASECODE + 0x29,
+    CALVEVIA_INVALID_FEATURE_NAME = CALVEVIA_BASECODE + 0x2A,
+    CALVEVIA_FEATURE_NOT_INSTALLED = CALVEVIA_BASECODE + 0x2B,
+    CALVEVIA_BADTARGETID = 0x93A0C09,
+    SYSTEMEXTENSION_STATUS_APPNOTRUNNING = 0x44
+};
+
+#define FEATURE_VERSION "1.0.0"
+#define EVT_KEY 0x100
+#define EVT_KEY_PRESS 0x101
+#define EVT_KEY_RELEASE 0x102
+#define SCREEN_WIDTH 176
+#define SCREEN_HEIGHT 220
+#define SCREEN_PITCH 352
+#define MAX_TARGETS 64
+#define MAX_APPLETS 32
+enum { APPLET_RUNNING = 1, APPLET_SUSPENDED = 2 };
+
+typedef int (*progress_callback)(uint32_t target, void *user, uint32_t percent, const char *message);
+typedef void (*status_callback)(uint32_t target);
+typedef void (*log_callback)(uint32_t target, uint32_t message, uint32_t size, uint32_t user);
+typedef void (*screen_callback)(void *user, uint32_t target, uint32_t screen, void *info);
+
+struct applet { uint32_t cls, flags, start, state; unsigned long order; };
+struct bitmap_info { uint32_t size, width, height, format, pitch, rotation, byteperpixel; };
+struct target {
+    char name[NAME_MAX + 1], uid[32];
+    int connected, unreported, logging, napplets, nprograms;
+    struct applet applets[MAX_APPLETS];
+    uint32_t programs[MAX_APPLETS], log_user, nlines;
+    char **lines;
+    log_callback log;
+    screen_callback screen;
+    void *screen_user;
+};
+struct tlv { char *data; uint32_t len, count; };
+
+static int initialized;
+static char root[PATH_MAX];
+static struct target targets[MAX_TARGETS];
+static uint32_t ntargets, target_ids[MAX_TARGETS], connected_ids[MAX_TARGETS];
+static status_callback status_report;
+static uint32_t *status_target;
+static unsigned long ticks;
+static uint32_t next_program = 1;
+static uint64_t size_below;
+
+static int by_name(const struct dirent **a, const struct dirent **b) { return strcmp((*a)->d_name, (*b)->d_name); }
+static int no_dots(const struct dirent *e) { return strcmp(e->d_name, ".") && strcmp(e->d_name, ".."); }
+static int is_dir(const char *path) { struct stat s; return !stat(path, &s) && S_ISDIR(s.st_mode); }
+static int is_file(const char *path) { struct stat s; return !stat(path, &s) && S_ISREG(s.st_mode); }
+static const char *base_name(const char *path) { const char *s = strrchr(path, '/'); return s ? s + 1 : path; }
+static const char *collection_of(const char *collection) { return collection ? collection : "default"; }
+
+/* The children of dir in name order (only its folders when folders_only), or -1. */
+static int children(const char *dir, struct dirent ***list, int folders_only)
+{
+    int n = scandir(dir, list, no_dots, by_name), kept = 0;
+    for (int i = 0; i < n; i++) {
+        char path[PATH_MAX];
+        snprintf(path, sizeof path, "%s/%s", dir, (*list)[i]->d_name);
+        if (!folders_only || is_dir(path)) (*list)[kept++] = (*list)[i];
+        else free((*list)[i]);
+    }
+    return n < 0 ? -1 : kept;
+}
+
+static void free_list(struct dirent **list, int n)
+{
+    for (int i = 0; i < n; i++) free(list[i]);
+    if (n >= 0) free(list);
+}
+
+static int remove_one(const char *path, const struct stat *s, int flag, struct FTW *f) { return remove(path); }
+static int remove_tree(const char *path) { return nftw(path, remove_one, 16, FTW_DEPTH | FTW_PHYS); }
+static int add_size(const char *path, const struct stat *s, int flag, struct FTW *f)
+{
+    if (flag == FTW_F) size_below += s->st_size;
+    return 0;
+}
+
+/* Makes the folder path and its parents; nonzero when it can't. */
+static int make_dirs(char *path)
+{
+    for (char *s = strchr(path + 1, '/'); s; s = strchr(s + 1, '/')) {
+        *s = 0;
+        mkdir(path, 0777);
+        *s = '/';
+    }
+    return mkdir(path, 0777) && errno != EEXIST;
+}
+
+static int find(uint32_t id, int must_be_connected, struct target **t)
+{
+    if (!initialized) return CALVEVIA_STATUS_NOT_INITIALIZED;
+    if (id < 1 || id > ntargets) return CALVEVIA_BADTARGETID;
+    *t = &targets[id - 1];
+    return must_be_connected && !(*t)->connected ? CALVEVIA_TARGET_NOT_CONNECTED : CALVEVIA_SUCCESS;
+}
+
+static void on_device(struct target *t, const char *path, char *out)
+{
+    snprintf(out, PATH_MAX, "%s/%s/%s", root, t->name, path + (path[0] == '/'));
+}
+
+/* Finds a connected target and puts the PC path of its device path into out. */
+static int device_path(uint32_t id, const char *path, char *out)
+{
+    struct target *t;
+    int status = find(id, 1, &t);
+    if (!status) on_device(t, path, out);
+    return status;
+}
+
+/* Copies len bytes into the caller's buffer of *size bytes; *size gets the size needed or used. */
+static int put(void *buffer, uint32_t *size, const void *data, uint32_t len)
+{
+    if (!size) return CALVEVIA_STATUS_NULL_ARG;
+    int status = !buffer || *size < len ? CALVEVIA_STATUS_INVALID_ARG : CALVEVIA_SUCCESS;
+    if (!status && len) memcpy(buffer, data, len);
+    *size = len;
+    return status;
+}
+
+static int put_text(void *buffer, uint32_t *size, const char *text) { return put(buffer, size, text, strlen(text) + 1); }
+
+static void add(struct tlv *list, uint32_t type, const void *value, uint32_t len)
+{
+    list->data = realloc(list->data, list->len + 8 + len);
+    memcpy(list->data + list->len, &type, 4);
+    memcpy(list->data + list->len + 4, &len, 4);
+    memcpy(list->data + list->len + 8, value, len);
+    list->len += 8 + len;
+    list->count++;
+}
+
+static void add_text(struct tlv *list, uint32_t type, const char *text) { add(list, type, text, strlen(text) + 1); }
+
+static int put_list(struct tlv *list, void *buffer, uint32_t *size, uint32_t *count)
+{
+    int status = count ? put(buffer, size, list->data, list->len) : CALVEVIA_STATUS_NULL_ARG;
+    if (count) *count = list->count;
+    free(list->data);
+    return status;
+}
+
+/* Session */
+
+int CalveVia_UninitializeTargetManagement(void)
+{
+    if (!initialized) return CALVEVIA_STATUS_NOT_INITIALIZED;
+    for (uint32_t i = 0; i < ntargets; i++) {
+        for (uint32_t j = 0; j < targets[i].nlines; j++) free(targets[i].lines[j]);
+        free(targets[i].lines);
+    }
+    memset(targets, 0, sizeof targets);
+    ntargets = 0;
+    initialized = 0;
+    status_report = NULL;
+    status_target = NULL;
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_InitializeTargetManagement(void)
+{
+    struct dirent **list;
+    const char *dir = getenv("CALVEVIA_TARGETS");
+    CalveVia_UninitializeTargetManagement();
+    int n = realpath(dir ? dir : "targets", root) ? children(root, &list, 1) : -1;
+    if (n < 0) return CALVEVIA_FAILURE;
+    for (ntargets = 0; ntargets < (uint32_t)n && ntargets < MAX_TARGETS; ntargets++) {
+        snprintf(targets[ntargets].name, sizeof targets[ntargets].name, "%s", list[ntargets]->d_name);
+        snprintf(targets[ntargets].uid, sizeof targets[ntargets].uid, "%llx", (unsigned long long)list[ntargets]->d_ino);
+        target_ids[ntargets] = ntargets + 1;
+    }
+    free_list(list, n);
+    initialized = 1;
+    return CALVEVIA_SUCCESS;
+}
+
+/* Find targets */
+
+int CalveVia_GetTargets(uint32_t **ids, uint32_t *count)
+{
+    if (!initialized) return CALVEVIA_STATUS_NOT_INITIALIZED;
+    if (!ids || !count) return CALVEVIA_STATUS_NULL_ARG;
+    *ids = target_ids;
+    *count = ntargets;
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_GetConnectedTargets(uint32_t **ids, uint32_t *count)
+{
+    if (!initialized) return CALVEVIA_STATUS_NOT_INITIALIZED;
+    if (!ids || !count) return CALVEVIA_STATUS_NULL_ARG;
+    *count = 0;
+    for (uint32_t i = 0; i < ntargets; i++)
+        if (targets[i].connected) connected_ids[(*count)++] = i + 1;
+    *ids = connected_ids;
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_GetTargetsInfo(void *buffer, uint32_t *size)
+{
+    struct tlv list = {0};
+    uint32_t count;
+    if (!initialized) return CALVEVIA_STATUS_NOT_INITIALIZED;
+    for (uint32_t i = 0; i < ntargets; i++) add_text(&list, i + 1, targets[i].name);
+    return put_list(&list, buffer, size, &count);
+}
+
+int CalveVia_GetTargetInfo(uint32_t id, void *buffer, uint32_t *size)
+{
+    struct target *t;
+    struct tlv list = {0};
+    uint32_t count;
+    int status = find(id, 0, &t);
+    if (status) return status;
+    add_text(&list, id, t->name);
+    return put_list(&list, buffer, size, &count);
+}
+
+int CalveVia_GetTargetName(uint32_t id, char *buffer, uint32_t *size)
+{
+    struct target *t;
+    int status = find(id, 0, &t);
+    return status ? status : put_text(buffer, size, t->name);
+}
+
+int CalveVia_GetTargetUniqueIdentifier(uint32_t id, char *buffer, uint32_t *size)
+{
+    struct target *t;
+    int status = find(id, 0, &t);
+    return status ? status : put_text(buffer, size, t->uid);
+}
+
+static int target_from(const char *text, int by_uid, uint32_t *handle)
+{
+    if (!initialized) return CALVEVIA_STATUS_NOT_INITIALIZED;
+    if (!handle) return CALVEVIA_STATUS_NULL_ARG;
+    for (uint32_t i = 0; i < ntargets; i++)
+        if (text && !strcmp(text, by_uid ? targets[i].uid : targets[i].name)) {
+            *handle = i + 1;
+            return CALVEVIA_SUCCESS;
+        }
+    return CALVEVIA_BADTARGETID;
+}
+
+int CalveVia_GetTargetHandleFromName(const char *name, uint32_t *handle) { return target_from(name, 0, handle); }
+int CalveVia_GetTargetHandleFromUniqueId(const char *uid, uint32_t *handle) { return target_from(uid, 1, handle); }
+
+/* Connect */
+
+static int set_connection(uint32_t id, int connected, int reset)
+{
+    struct target *t;
+    int status = find(id, 0, &t);
+    if (status) return status;
+    t->connected = connected;
+    if (reset) t->napplets = t->nprograms = 0;
+    if (!t->unreported) {
+        if (status_target) *status_target = id;
+        if (status_report) status_report(id);
+    }
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_EstablishConnection(uint32_t id) { return set_connection(id, 1, 0); }
+int CalveVia_ReleaseTarget(uint32_t id) { return set_connection(id, 0, 0); }
+int CalveVia_ResetTarget(uint32_t id) { return set_connection(id, 0, 1); }
+
+static int connection_handle(uint32_t id, uint32_t *handle, uint32_t base, int bad_connection)
+{
+    struct target *t;
+    int status = find(id, 0, &t);
+    if (status) return status;
+    if (!t->connected) return bad_connection;
+    if (!handle) return CALVEVIA_STATUS_NULL_ARG;
+    *handle = base + id;
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_GetGatewayHandle(uint32_t id, uint32_t *handle) { return connection_handle(id, handle, 0x1000, CALVEVIA_BAD_GW_CONNECTION); }
+int CalveVia_GetBTILHandle(uint32_t id, uint32_t *handle) { return connection_handle(id, handle, 0x2000, CALVEVIA_BAD_BTIL_CONNECTION); }
+
+int CalveVia_RegisterTargetStatusCallback(status_callback callback, uint32_t *target)
+{
+    if (!initialized) return CALVEVIA_STATUS_NOT_INITIALIZED;
+    status_report = callback;
+    status_target = target;
+    for (uint32_t i = 0; i < ntargets; i++) targets[i].unreported = 0;
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_UnregisterTargetStatusCallback(uint32_t id)
+{
+    struct target *t;
+    int status = find(id, 0, &t);
+    if (!status) t->unreported = 1;
+    return status;
+}
