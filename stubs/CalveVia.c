@@ -341,3 +341,226 @@ int CalveVia_UnregisterTargetStatusCallback(uint32_t id)
     if (!status) t->unreported = 1;
     return status;
 }
+
+/* Move files */
+
+/* Copies a file, reporting the percent done after each block; nonzero when it fails. */
+static int copy_file(uint32_t id, const char *from, const char *to, progress_callback progress, void *user)
+{
+    struct stat s;
+    char block[65536];
+    size_t n, done = 0;
+    FILE *in = fopen(from, "rb"), *out = in ? fopen(to, "wb") : NULL;
+    int failed = !out || fstat(fileno(in), &s);
+    while (!failed) {
+        n = fread(block, 1, sizeof block, in);
+        failed = fwrite(block, 1, n, out) != n;
+        done += n;
+        if (progress) progress(id, user, s.st_size ? done * 100 / s.st_size : 100, base_name(from));
+        if (n < sizeof block) break;
+    }
+    if (out && fclose(out)) failed = 1;
+    if (in) fclose(in);
+    return failed;
+}
+
+static int copy_dir(uint32_t id, const char *from, const char *to, progress_callback progress, void *user)
+{
+    struct dirent **list;
+    int n = children(from, &list, 0), failed = n < 0 || (mkdir(to, 0777) && errno != EEXIST);
+    for (int i = 0; i < n && !failed; i++) {
+        char source[PATH_MAX], dest[PATH_MAX];
+        snprintf(source, sizeof source, "%s/%s", from, list[i]->d_name);
+        snprintf(dest, sizeof dest, "%s/%s", to, list[i]->d_name);
+        failed = (is_dir(source) ? copy_dir : copy_file)(id, source, dest, progress, user);
+    }
+    free_list(list, n);
+    return failed;
+}
+
+/* Copies or moves a file or folder between the PC and a device, or within the device. */
+static int transfer(uint32_t id, const char *from, int from_device, const char *to, int to_device,
+                    int folder, int move, int overwrite, progress_callback progress, void *user)
+{
+    struct target *t;
+    char source[PATH_MAX], dest[PATH_MAX];
+    int status = find(id, 1, &t);
+    if (status) return status;
+    if (from_device) on_device(t, from, source);
+    else snprintf(source, sizeof source, "%s", from);
+    if (to_device) on_device(t, to, dest);
+    else snprintf(dest, sizeof dest, "%s", to);
+    if (folder ? !is_dir(source) : !is_file(source))
+        return from_device ? (folder ? CALVEVIA_FILE_BAD_TARGETFOLDERTPATH : CALVEVIA_FILE_BAD_TARGETFILETPATH)
+                           : (folder ? CALVEVIA_FILE_BAD_PCFOLDERPATH : CALVEVIA_FILE_BAD_PCFILETPATH);
+    if (!overwrite && !access(dest, F_OK))
+        return folder ? CALVEVIA_FILE_TARGETFOLDER_ALREADYEXIST : CALVEVIA_FILE_TARGETFILE_ALREADYEXIST;
+    if (!move) return (folder ? copy_dir : copy_file)(id, source, dest, progress, user) ? CALVEVIA_FAILURE : CALVEVIA_SUCCESS;
+    if (folder) remove_tree(dest);
+    if (rename(source, dest)) return CALVEVIA_FAILURE;
+    if (progress) progress(id, user, 100, base_name(source));
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_CopyFileToTarget(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
+{
+    return transfer(id, from, 0, to, 1, 0, 0, overwrite, progress, user);
+}
+
+int CalveVia_CopyFileFromTarget(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
+{
+    return transfer(id, from, 1, to, 0, 0, 0, overwrite, progress, user);
+}
+
+int CalveVia_CopyFileWithInTarget(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
+{
+    return transfer(id, from, 1, to, 1, 0, 0, overwrite, progress, user);
+}
+
+int CalveVia_MoveFile(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
+{
+    return transfer(id, from, 1, to, 1, 0, 1, overwrite, progress, user);
+}
+
+int CalveVia_CopyDirToTarget(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
+{
+    return transfer(id, from, 0, to, 1, 1, 0, overwrite, progress, user);
+}
+
+int CalveVia_CopyDirFromTarget(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
+{
+    return transfer(id, from, 1, to, 0, 1, 0, overwrite, progress, user);
+}
+
+int CalveVia_CopyDirWithInTarget(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
+{
+    return transfer(id, from, 1, to, 1, 1, 0, overwrite, progress, user);
+}
+
+int CalveVia_MoveDir(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
+{
+    return transfer(id, from, 1, to, 1, 1, 1, overwrite, progress, user);
+}
+
+/* Work on the device's files */
+
+int CalveVia_CreateDir(uint32_t id, const char *path)
+{
+    char p[PATH_MAX];
+    int status = device_path(id, path, p);
+    return status ? status : mkdir(p, 0777) ? CALVEVIA_FAILURE : CALVEVIA_SUCCESS;
+}
+
+int CalveVia_DeleteDir(uint32_t id, const char *path, int recursive)
+{
+    char p[PATH_MAX];
+    int status = device_path(id, path, p);
+    if (status) return status;
+    if (!is_dir(p)) return CALVEVIA_FILE_BAD_TARGETFOLDERTPATH;
+    return (recursive ? remove_tree(p) : rmdir(p)) ? CALVEVIA_FAILURE : CALVEVIA_SUCCESS;
+}
+
+int CalveVia_DeleteFile(uint32_t id, const char *path)
+{
+    char p[PATH_MAX];
+    int status = device_path(id, path, p);
+    if (status) return status;
+    if (!is_file(p)) return CALVEVIA_FILE_BAD_TARGETFILETPATH;
+    return unlink(p) ? CALVEVIA_FAILURE : CALVEVIA_SUCCESS;
+}
+
+static int rename_on_device(uint32_t id, const char *from, const char *to, int folder)
+{
+    char source[PATH_MAX], dest[PATH_MAX];
+    int status = device_path(id, from, source);
+    if (status) return status;
+    device_path(id, to, dest);
+    if (folder ? !is_dir(source) : !is_file(source))
+        return folder ? CALVEVIA_FILE_BAD_TARGETFOLDERTPATH : CALVEVIA_FILE_BAD_TARGETFILETPATH;
+    return rename(source, dest) ? CALVEVIA_FAILURE : CALVEVIA_SUCCESS;
+}
+
+int CalveVia_RenameFile(uint32_t id, const char *from, const char *to) { return rename_on_device(id, from, to, 0); }
+int CalveVia_RenameDir(uint32_t id, const char *from, const char *to) { return rename_on_device(id, from, to, 1); }
+
+int CalveVia_GetFileSize(uint32_t id, const char *path, uint32_t *size)
+{
+    char p[PATH_MAX];
+    struct stat s;
+    int status = device_path(id, path, p);
+    if (status) return status;
+    if (stat(p, &s) || !S_ISREG(s.st_mode)) return CALVEVIA_FILE_BAD_TARGETFILETPATH;
+    if (!size) return CALVEVIA_STATUS_NULL_ARG;
+    *size = s.st_size;
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_GetDirSize(uint32_t id, const char *path, uint32_t *size)
+{
+    char p[PATH_MAX];
+    int status = device_path(id, path, p);
+    if (status) return status;
+    if (!is_dir(p)) return CALVEVIA_FILE_BAD_TARGETFOLDERTPATH;
+    if (!size) return CALVEVIA_STATUS_NULL_ARG;
+    size_below = 0;
+    if (nftw(p, add_size, 16, FTW_PHYS)) return CALVEVIA_FAILURE;
+    *size = size_below;
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_GetFileAttributes(uint32_t id, const char *path, uint64_t *attributes)
+{
+    char p[PATH_MAX];
+    struct stat s;
+    int status = device_path(id, path, p);
+    if (status) return status;
+    if (stat(p, &s)) return CALVEVIA_FILE_BAD_TARGETFILETPATH;
+    if (!attributes) return CALVEVIA_STATUS_NULL_ARG;
+    attributes[0] = S_ISDIR(s.st_mode);
+    attributes[1] = s.st_size;
+    attributes[2] = s.st_mtime;
+    return CALVEVIA_SUCCESS;
+}
+
+static int exists(uint32_t id, const char *path, int *answer, int folder)
+{
+    char p[PATH_MAX];
+    int status = device_path(id, path, p);
+    if (status) return status;
+    if (!answer) return CALVEVIA_STATUS_NULL_ARG;
+    *answer = folder ? is_dir(p) : is_file(p);
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_FileExists(uint32_t id, const char *path, int *answer) { return exists(id, path, answer, 0); }
+int CalveVia_DirExists(uint32_t id, const char *path, int *answer) { return exists(id, path, answer, 1); }
+
+int CalveVia_GetDirList(uint32_t id, const char *path, void *buffer, uint32_t *size, uint32_t *count)
+{
+    char p[PATH_MAX], child[PATH_MAX];
+    struct dirent **list;
+    struct tlv entries = {0};
+    int status = device_path(id, path, p), n;
+    if (status) return status;
+    if ((n = children(p, &list, 0)) < 0) return CALVEVIA_FILE_BAD_TARGETFOLDERTPATH;
+    for (int i = 0; i < n; i++) {
+        snprintf(child, sizeof child, "%s/%s", p, list[i]->d_name);
+        add_text(&entries, is_dir(child) ? 2 : 1, list[i]->d_name);
+    }
+    free_list(list, n);
+    return put_list(&entries, buffer, size, count);
+}
+
+int CalveVia_GetEFSInfo(uint32_t id, const char *path, void *buffer, uint32_t *size, uint32_t *count)
+{
+    char p[PATH_MAX];
+    struct statvfs s;
+    struct tlv entries = {0};
+    int status = device_path(id, path, p);
+    if (status) return status;
+    if (statvfs(p, &s)) return CALVEVIA_FAILURE;
+    uint64_t total = (uint64_t)s.f_blocks * s.f_frsize, free_bytes = (uint64_t)s.f_bavail * s.f_frsize;
+    add(&entries, 1, &total, 8);
+    add(&entries, 2, &free_bytes, 8);
+    return put_list(&entries, buffer, size, count);
+}
