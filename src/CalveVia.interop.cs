@@ -232,12 +232,22 @@ namespace CalveVia.Interop
         public static extern int IsFeatureInstalled(uint targetId, [MarshalAs(UnmanagedType.LPStr)]string featureName, ref bool isInstalled, [MarshalAs(UnmanagedType.LPStr)]string collection);
 
         /// <summary>
-        /// A ref string marked LPStr is copied to a native ANSI buffer on the way in and copied
-        /// back as a new string on return. versionSize travels separately and is not tied to that
-        /// buffer by the marshaler.
+        /// version is copied to a native ANSI buffer on the way in, filled through the IntPtr
+        /// overload (the entry point takes a buffer, not the pointer to one that a marshaled ref
+        /// string would be) and copied back as a new string on return. versionSize travels
+        /// separately and is not tied to that buffer.
         /// </summary>
-        [DllImport("CalveVia.dll", EntryPoint = "CalveVia_GetFeatureVersion", CallingConvention = CallingConvention.Cdecl)]
-        public static extern int GetFeatureVersion(uint targetId, [MarshalAs(UnmanagedType.LPStr)]string featureName, [MarshalAs(UnmanagedType.LPStr)]ref string version, ref uint versionSize, [MarshalAs(UnmanagedType.LPStr)]string collection);
+        public static int GetFeatureVersion(uint targetId, string featureName, ref string version, ref uint versionSize, string collection)
+        {
+            IntPtr buffer = Marshal.StringToCoTaskMemAnsi(version);
+            try
+            {
+                int status = GetFeatureVersion(targetId, featureName, buffer, ref versionSize, collection);
+                version = Marshal.PtrToStringAnsi(buffer);
+                return status;
+            }
+            finally { Marshal.FreeCoTaskMem(buffer); }
+        }
 
         /// <summary>
         /// Without a MarshalAs attribute or a CharSet, DllImport marshals string parameters as

@@ -564,3 +564,200 @@ int CalveVia_GetEFSInfo(uint32_t id, const char *path, void *buffer, uint32_t *s
     add(&entries, 2, &free_bytes, 8);
     return put_list(&entries, buffer, size, count);
 }
+
+/* Modules: <volume>/mod/<collection>/<module>/ on the device */
+
+/* Puts the name of the device's volume number volume into name; zero when there is none. */
+static int volume_name(struct target *t, int volume, char *name)
+{
+    char p[PATH_MAX];
+    struct dirent **list;
+    on_device(t, "", p);
+    int n = children(p, &list, 1), found = volume >= 0 && volume < n;
+    if (found) snprintf(name, NAME_MAX + 1, "%s", list[volume]->d_name);
+    free_list(list, n);
+    return found;
+}
+
+/* Puts the PC path of the module, on whichever volume holds it, into out; zero when none does. */
+static int find_module(struct target *t, const char *module, const char *collection, char *out)
+{
+    char p[PATH_MAX];
+    struct dirent **list;
+    on_device(t, "", p);
+    int n = children(p, &list, 1), found = 0;
+    for (int i = 0; i < n && !found; i++) {
+        snprintf(out, PATH_MAX, "%s%s/mod/%s/%s", p, list[i]->d_name, collection_of(collection), module);
+        found = is_dir(out);
+    }
+    free_list(list, n);
+    return found;
+}
+
+int CalveVia_GetVolumes(uint32_t id, void *buffer, uint32_t *count, uint32_t *size)
+{
+    char p[PATH_MAX];
+    struct dirent **list;
+    struct tlv entries = {0};
+    int status = device_path(id, "", p), n;
+    if (status) return status;
+    if ((n = children(p, &list, 1)) < 0) return CALVEVIA_FAILURE;
+    for (int i = 0; i < n; i++) add_text(&entries, i, list[i]->d_name);
+    free_list(list, n);
+    return put_list(&entries, buffer, size, count);
+}
+
+int CalveVia_GetCollections(uint32_t id, void *buffer, uint32_t *count, uint32_t *size)
+{
+    char p[PATH_MAX], mod[PATH_MAX];
+    struct dirent **volumes, **collections;
+    struct tlv entries = {0};
+    int status = device_path(id, "", p), n;
+    if (status) return status;
+    if ((n = children(p, &volumes, 1)) < 0) return CALVEVIA_FAILURE;
+    for (int i = 0; i < n; i++) {
+        snprintf(mod, sizeof mod, "%s%s/mod", p, volumes[i]->d_name);
+        int m = children(mod, &collections, 1);
+        for (int j = 0; j < m; j++) {
+            int seen = 0;
+            for (uint32_t at = 0; at < entries.len && !seen; at += 8 + *(uint32_t *)(entries.data + at + 4))
+                seen = !strcmp(entries.data + at + 8, collections[j]->d_name);
+            if (!seen) add_text(&entries, entries.count, collections[j]->d_name);
+        }
+        free_list(collections, m);
+    }
+    free_list(volumes, n);
+    return put_list(&entries, buffer, size, count);
+}
+
+int CalveVia_InstallPackage(uint32_t id, const char *package, int volume, const char *collection,
+                            progress_callback progress, void *user)
+{
+    struct target *t;
+    char name[NAME_MAX + 1], module[PATH_MAX], p[PATH_MAX];
+    int status = find(id, 1, &t);
+    if (status) return status;
+    if (!package || !is_dir(package)) return CALVEVIA_BAD_PCFILEORFOLDERPATH;
+    if (!volume_name(t, volume, name)) return CALVEVIA_STATUS_INVALID_ARG;
+    snprintf(module, sizeof module, "%s/mod/%s/%s", name, collection_of(collection), base_name(package));
+    on_device(t, module, p);
+    return make_dirs(p) || copy_dir(id, package, p, progress, user) ? CALVEVIA_MODULE_PACKAGEEXTRACTIONFAILED : CALVEVIA_SUCCESS;
+}
+
+int CalveVia_RegisterMod(uint32_t id, const char *mif, const char *mod, const char *collection)
+{
+    char mif_path[PATH_MAX], mod_path[PATH_MAX], module[PATH_MAX], p[PATH_MAX], dest[PATH_MAX];
+    int status = device_path(id, mif, mif_path);
+    if (status) return status;
+    device_path(id, mod, mod_path);
+    if (!is_file(mif_path) || !is_file(mod_path)) return CALVEVIA_FILE_BAD_TARGETFILETPATH;
+    const char *volume = mod + (mod[0] == '/'), *slash = strchr(volume, '/'), *name = base_name(mod), *dot = strrchr(name, '.');
+    if (!slash) return CALVEVIA_MODULE_REGISTERMODULE_FAILED;
+    snprintf(module, sizeof module, "%.*s/mod/%s/%.*s", (int)(slash - volume), volume, collection_of(collection),
+             (int)(dot ? dot - name : (long)strlen(name)), name);
+    device_path(id, module, p);
+    int failed = make_dirs(p);
+    snprintf(dest, sizeof dest, "%s/%s", p, base_name(mif));
+    failed = failed || copy_file(id, mif_path, dest, NULL, NULL);
+    snprintf(dest, sizeof dest, "%s/%s", p, name);
+    failed = failed || copy_file(id, mod_path, dest, NULL, NULL);
+    return failed ? CALVEVIA_MODULE_REGISTERMODULE_FAILED : CALVEVIA_SUCCESS;
+}
+
+int CalveVia_ModuleExists(uint32_t id, const char *module, const char *collection, int *answer)
+{
+    struct target *t;
+    char p[PATH_MAX];
+    int status = find(id, 1, &t);
+    if (status) return status;
+    if (!answer) return CALVEVIA_STATUS_NULL_ARG;
+    *answer = find_module(t, module, collection, p);
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_GetModVersion(uint32_t id, const char *module, const char *collection, char *buffer, uint32_t *size)
+{
+    struct target *t;
+    char p[PATH_MAX], mif[PATH_MAX], line[256] = "";
+    int status = find(id, 1, &t);
+    if (status) return status;
+    if (!find_module(t, module, collection, p)) return CALVEVIA_MODULE_MODULENOTFOUND;
+    snprintf(mif, sizeof mif, "%s/%s.mif", p, module);
+    FILE *f = fopen(mif, "r");
+    if (!f) return CALVEVIA_FAILURE;
+    fgets(line, sizeof line, f);
+    fclose(f);
+    line[strcspn(line, "\r\n")] = 0;
+    return put_text(buffer, size, line);
+}
+
+int CalveVia_UninstallModule(uint32_t id, const char *module, int volume, const char *collection,
+                             progress_callback progress, void *user)
+{
+    struct target *t;
+    char name[NAME_MAX + 1], path[PATH_MAX], p[PATH_MAX];
+    int status = find(id, 1, &t);
+    if (status) return status;
+    if (!volume_name(t, volume, name)) return CALVEVIA_MODULE_MODULENOTFOUND;
+    snprintf(path, sizeof path, "%s/mod/%s/%s", name, collection_of(collection), module);
+    on_device(t, path, p);
+    if (!is_dir(p)) return CALVEVIA_MODULE_MODULENOTFOUND;
+    if (remove_tree(p)) return CALVEVIA_MODULE_UNINSTALLATIONFAILED;
+    if (progress) progress(id, user, 100, module);
+    return CALVEVIA_SUCCESS;
+}
+
+/* Features: the device file features/<collection>/<feature> holds the installed version */
+
+static int feature_path(uint32_t id, const char *feature, const char *collection, char *out)
+{
+    char path[PATH_MAX];
+    snprintf(path, sizeof path, "features/%s/%s", collection_of(collection), feature);
+    int status = device_path(id, path, out);
+    return status ? status : !*feature || strchr(feature, '/') ? CALVEVIA_INVALID_FEATURE_NAME : CALVEVIA_SUCCESS;
+}
+
+int CalveVia_InstallFeature(uint32_t id, const char *feature, const char *collection)
+{
+    char p[PATH_MAX];
+    int status = feature_path(id, feature, collection, p);
+    if (status) return status;
+    *strrchr(p, '/') = 0;
+    int failed = make_dirs(p);
+    p[strlen(p)] = '/';
+    FILE *f = failed ? NULL : fopen(p, "w");
+    if (!f) return CALVEVIA_FAILURE;
+    failed = fputs(FEATURE_VERSION, f) < 0;
+    return fclose(f) || failed ? CALVEVIA_FAILURE : CALVEVIA_SUCCESS;
+}
+
+int CalveVia_IsFeatureInstalled(uint32_t id, const char *feature, int *answer, const char *collection)
+{
+    char p[PATH_MAX];
+    int status = feature_path(id, feature, collection, p);
+    if (status) return status;
+    if (!answer) return CALVEVIA_STATUS_NULL_ARG;
+    *answer = is_file(p);
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_GetFeatureVersion(uint32_t id, const char *feature, char *version, uint32_t *size, const char *collection)
+{
+    char p[PATH_MAX], text[256] = "";
+    int status = feature_path(id, feature, collection, p);
+    if (status) return status;
+    FILE *f = fopen(p, "r");
+    if (!f) return CALVEVIA_FEATURE_NOT_INSTALLED;
+    text[fread(text, 1, sizeof text - 1, f)] = 0;
+    fclose(f);
+    return put_text(version, size, text);
+}
+
+int CalveVia_UninstallFeature(uint32_t id, const char *feature, const char *collection)
+{
+    char p[PATH_MAX];
+    int status = feature_path(id, feature, collection, p);
+    if (status) return status;
+    if (!is_file(p)) return CALVEVIA_FEATURE_NOT_INSTALLED;
+    return unlink(p) ? CALVEVIA_FAILURE : CALVEVIA_SUCCESS;
+}
