@@ -489,7 +489,7 @@ namespace CalveVia.Interop
         /// </summary>
         [DllImport("CalveVia.dll", EntryPoint = "CalveVia_SuspendApplet", CallingConvention = CallingConvention.Cdecl)]
         public static extern int SuspendApplet(uint nTargetID, ref uint clsID);
-        [DllImport("CalveVia.dll", EntryPoint = "ConectAL_ResumeApplet", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("CalveVia.dll", EntryPoint = "CalveVia_ResumeApplet", CallingConvention = CallingConvention.Cdecl)]
         public static extern int ResumeApplet(uint nTargetID);
         /// <summary>
         /// ProgramHandle is written back here and is the value StopCSProgram and IsCSProgramRunning

@@ -402,45 +402,19 @@ static int transfer(uint32_t id, const char *from, int from_device, const char *
     return CALVEVIA_SUCCESS;
 }
 
-int CalveVia_CopyFileToTarget(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
-{
-    return transfer(id, from, 0, to, 1, 0, 0, overwrite, progress, user);
-}
-
-int CalveVia_CopyFileFromTarget(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
-{
-    return transfer(id, from, 1, to, 0, 0, 0, overwrite, progress, user);
-}
-
-int CalveVia_CopyFileWithInTarget(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
-{
-    return transfer(id, from, 1, to, 1, 0, 0, overwrite, progress, user);
-}
-
-int CalveVia_MoveFile(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
-{
-    return transfer(id, from, 1, to, 1, 0, 1, overwrite, progress, user);
-}
-
-int CalveVia_CopyDirToTarget(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
-{
-    return transfer(id, from, 0, to, 1, 1, 0, overwrite, progress, user);
-}
-
-int CalveVia_CopyDirFromTarget(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
-{
-    return transfer(id, from, 1, to, 0, 1, 0, overwrite, progress, user);
-}
-
-int CalveVia_CopyDirWithInTarget(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
-{
-    return transfer(id, from, 1, to, 1, 1, 0, overwrite, progress, user);
-}
-
-int CalveVia_MoveDir(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user)
-{
-    return transfer(id, from, 1, to, 1, 1, 1, overwrite, progress, user);
-}
+#define TRANSFER(name, from_device, to_device, folder, move) \
+    int CalveVia_##name(uint32_t id, const char *from, const char *to, int overwrite, progress_callback progress, void *user) \
+    { \
+        return transfer(id, from, from_device, to, to_device, folder, move, overwrite, progress, user); \
+    }
+TRANSFER(CopyFileToTarget, 0, 1, 0, 0)
+TRANSFER(CopyFileFromTarget, 1, 0, 0, 0)
+TRANSFER(CopyFileWithInTarget, 1, 1, 0, 0)
+TRANSFER(MoveFile, 1, 1, 0, 1)
+TRANSFER(CopyDirToTarget, 0, 1, 1, 0)
+TRANSFER(CopyDirFromTarget, 1, 0, 1, 0)
+TRANSFER(CopyDirWithInTarget, 1, 1, 1, 0)
+TRANSFER(MoveDir, 1, 1, 1, 1)
 
 /* Work on the device's files */
 
@@ -760,4 +734,278 @@ int CalveVia_UninstallFeature(uint32_t id, const char *feature, const char *coll
     if (status) return status;
     if (!is_file(p)) return CALVEVIA_FEATURE_NOT_INSTALLED;
     return unlink(p) ? CALVEVIA_FAILURE : CALVEVIA_SUCCESS;
+}
+
+/* Applets and programs */
+
+static struct applet *applet_of(struct target *t, uint32_t cls)
+{
+    for (int i = 0; i < t->napplets; i++)
+        if (t->applets[i].cls == cls) return &t->applets[i];
+    return NULL;
+}
+
+/* The applet in state that was started, brought forward, suspended or resumed last. */
+static struct applet *last_applet(struct target *t, uint32_t state)
+{
+    struct applet *found = NULL;
+    for (int i = 0; i < t->napplets; i++)
+        if (t->applets[i].state == state && (!found || t->applets[i].order > found->order)) found = &t->applets[i];
+    return found;
+}
+
+int CalveVia_StartApplet(uint32_t id, uint32_t cls, const char *args, uint32_t flags)
+{
+    struct target *t;
+    int status = find(id, 1, &t);
+    if (status) return status;
+    struct applet *a = applet_of(t, cls);
+    if (!a) {
+        if (t->napplets == MAX_APPLETS) return CALVEVIA_FAILURE;
+        a = &t->applets[t->napplets++];
+        *a = (struct applet){ cls, flags, time(NULL) };
+    }
+    a->state = APPLET_RUNNING;
+    a->order = ++ticks;
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_StopApplet(uint32_t id, uint32_t cls)
+{
+    struct target *t;
+    int status = find(id, 1, &t);
+    if (status) return status;
+    struct applet *a = applet_of(t, cls);
+    if (!a) return SYSTEMEXTENSION_STATUS_APPNOTRUNNING;
+    *a = t->applets[--t->napplets];
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_IsAppletRunning(uint32_t id, uint32_t cls, int *answer)
+{
+    struct target *t;
+    int status = find(id, 1, &t);
+    if (status) return status;
+    if (!answer) return CALVEVIA_STATUS_NULL_ARG;
+    *answer = applet_of(t, cls) != NULL;
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_SuspendApplet(uint32_t id, uint32_t *cls)
+{
+    struct target *t;
+    int status = find(id, 1, &t);
+    if (status) return status;
+    struct applet *a = last_applet(t, APPLET_RUNNING);
+    if (!a) return SYSTEMEXTENSION_STATUS_APPNOTRUNNING;
+    if (!cls) return CALVEVIA_STATUS_NULL_ARG;
+    a->state = APPLET_SUSPENDED;
+    a->order = ++ticks;
+    *cls = a->cls;
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_ResumeApplet(uint32_t id)
+{
+    struct target *t;
+    int status = find(id, 1, &t);
+    if (status) return status;
+    struct applet *a = last_applet(t, APPLET_SUSPENDED);
+    if (!a) return SYSTEMEXTENSION_STATUS_APPNOTRUNNING;
+    a->state = APPLET_RUNNING;
+    a->order = ++ticks;
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_GetForegroundAppId(uint32_t id, uint32_t *cls)
+{
+    struct target *t;
+    int status = find(id, 1, &t);
+    if (status) return status;
+    if (!cls) return CALVEVIA_STATUS_NULL_ARG;
+    struct applet *a = last_applet(t, APPLET_RUNNING);
+    *cls = a ? a->cls : 0;
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_GetRunningAppletInfo(uint32_t id, uint32_t cls, uint32_t *info)
+{
+    struct target *t;
+    int status = find(id, 1, &t);
+    if (status) return status;
+    struct applet *a = applet_of(t, cls);
+    if (!a) return SYSTEMEXTENSION_STATUS_APPNOTRUNNING;
+    if (!info) return CALVEVIA_STATUS_NULL_ARG;
+    uint32_t fields[7] = { a->state, a->start, 0, 0, 0, a->flags, a->cls };
+    memcpy(info, fields, sizeof fields);
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_StartCSProgram(uint32_t id, const char *program, const char *args, uint32_t *handle)
+{
+    char p[PATH_MAX];
+    int status = device_path(id, program, p);
+    if (status) return status;
+    if (!is_file(p)) return CALVEVIA_FILE_BAD_TARGETFILETPATH;
+    if (!handle) return CALVEVIA_STATUS_NULL_ARG;
+    struct target *t = &targets[id - 1];
+    if (t->nprograms == MAX_APPLETS) return CALVEVIA_FAILURE;
+    t->programs[t->nprograms++] = *handle = next_program++;
+    return CALVEVIA_SUCCESS;
+}
+
+/* The place of the program in the target's list, or -1. */
+static int program_of(struct target *t, uint32_t handle)
+{
+    for (int i = 0; i < t->nprograms; i++)
+        if (t->programs[i] == handle) return i;
+    return -1;
+}
+
+int CalveVia_StopCSProgram(uint32_t id, uint32_t handle)
+{
+    struct target *t;
+    int status = find(id, 1, &t), i;
+    if (status) return status;
+    if ((i = program_of(t, handle)) < 0) return CALVEVIA_STATUS_INVALID_ARG;
+    t->programs[i] = t->programs[--t->nprograms];
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_IsCSProgramRunning(uint32_t id, uint32_t handle, int *answer)
+{
+    struct target *t;
+    int status = find(id, 1, &t);
+    if (status) return status;
+    if (!answer) return CALVEVIA_STATUS_NULL_ARG;
+    *answer = program_of(t, handle) >= 0;
+    return CALVEVIA_SUCCESS;
+}
+
+/* Screen: screen 0 shows the bytes of the device file "screen" */
+
+static struct bitmap_info screen_info = { SCREEN_PITCH * SCREEN_HEIGHT, SCREEN_WIDTH, SCREEN_HEIGHT, 0, SCREEN_PITCH, 0, 2 };
+
+int CalveVia_EnableScreenUpdate(uint32_t id, screen_callback callback, void *user)
+{
+    struct target *t;
+    int status = find(id, 0, &t);
+    if (status) return status;
+    t->screen = callback;
+    t->screen_user = user;
+    if (callback) callback(user, id, 0, &screen_info);
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_GetScreenUpdate(uint32_t id, uint32_t screen, void *pixels, struct bitmap_info *info)
+{
+    struct target *t;
+    char p[PATH_MAX];
+    int status = find(id, 0, &t);
+    if (status) return status;
+    if (screen) return CALVEVIA_STATUS_INVALID_ARG;
+    if (!pixels || !info) return CALVEVIA_STATUS_NULL_ARG;
+    *info = screen_info;
+    memset(pixels, 0, screen_info.size);
+    on_device(t, "screen", p);
+    FILE *f = fopen(p, "rb");
+    if (f) {
+        fread(pixels, 1, screen_info.size, f);
+        fclose(f);
+    }
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_CancelScreenUpdate(uint32_t id, uint32_t screen)
+{
+    struct target *t;
+    int status = find(id, 0, &t);
+    if (status) return status;
+    if (screen) return CALVEVIA_STATUS_INVALID_ARG;
+    t->screen = NULL;
+    return CALVEVIA_SUCCESS;
+}
+
+/* Keys and events: each event that the device takes becomes a line of its log */
+
+static int send_event(uint32_t id, int to_foreground, uint32_t cls, uint16_t event, uint16_t param16, uint32_t param32, const char *text, uint32_t size)
+{
+    struct target *t;
+    char line[1024];
+    int status = find(id, 1, &t);
+    if (status) return status;
+    if (to_foreground) {
+        struct applet *a = last_applet(t, APPLET_RUNNING);
+        cls = a ? a->cls : 0;
+    } else if (!applet_of(t, cls)) return SYSTEMEXTENSION_STATUS_APPNOTRUNNING;
+    if (text) snprintf(line, sizeof line, "class 0x%08X event 0x%04X text %.*s", cls, event, (int)size, text);
+    else snprintf(line, sizeof line, "class 0x%08X event 0x%04X param 0x%04X 0x%08X", cls, event, param16, param32);
+    if (t->logging) {
+        t->lines = realloc(t->lines, (t->nlines + 1) * sizeof *t->lines);
+        t->lines[t->nlines++] = strdup(line);
+        if (t->log) t->log(id, t->nlines, strlen(line) + 1, t->log_user);
+    }
+    if (t->screen) t->screen(t->screen_user, id, 0, &screen_info);
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_SendKeyPress(uint32_t id, uint16_t key, uint32_t wait) { return send_event(id, 1, 0, EVT_KEY, key, wait, NULL, 0); }
+int CalveVia_SendKeyDown(uint32_t id, uint16_t key, uint32_t param) { return send_event(id, 1, 0, EVT_KEY_PRESS, key, param, NULL, 0); }
+int CalveVia_SendKeyUp(uint32_t id, uint16_t key, uint32_t param) { return send_event(id, 1, 0, EVT_KEY_RELEASE, key, param, NULL, 0); }
+
+int CalveVia_SendBrewEvent(uint32_t id, uint32_t cls, uint16_t event, uint16_t param16, uint32_t param32)
+{
+    return send_event(id, 0, cls, event, param16, param32, NULL, 0);
+}
+
+int CalveVia_PostEvent(uint32_t id, uint32_t cls, uint16_t event, uint16_t param16, uint32_t param32)
+{
+    return CalveVia_SendBrewEvent(id, cls, event, param16, param32);
+}
+
+int CalveVia_SendBrewStringEvent(uint32_t id, uint32_t cls, uint16_t event, const char *text, uint32_t size)
+{
+    return send_event(id, 0, cls, event, 0, 0, text ? text : "", size);
+}
+
+/* Logging */
+
+int CalveVia_EnableLogging(uint32_t id, log_callback callback, uint32_t user)
+{
+    struct target *t;
+    int status = find(id, 1, &t);
+    if (status) return status;
+    t->logging = 1;
+    t->log = callback;
+    t->log_user = user;
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_GetLogMessage(uint32_t id, uint32_t message, char *buffer)
+{
+    struct target *t;
+    int status = find(id, 1, &t);
+    if (status) return status;
+    if (message < 1 || message > t->nlines) return CALVEVIA_LOG_DATANOTAVAILABLE;
+    if (!buffer) return CALVEVIA_STATUS_NULL_ARG;
+    strcpy(buffer, t->lines[message - 1]);
+    return CALVEVIA_SUCCESS;
+}
+
+int CalveVia_StopLogging(uint32_t id)
+{
+    struct target *t;
+    int status = find(id, 1, &t);
+    if (!status) t->logging = 0;
+    return status;
+}
+
+int CalveVia_DeRegisterLogging(uint32_t id, log_callback callback)
+{
+    struct target *t;
+    int status = find(id, 1, &t);
+    if (status) return status;
+    if (callback != t->log) return CALVEVIA_STATUS_INVALID_ARG;
+    t->log = NULL;
+    return CALVEVIA_SUCCESS;
 }

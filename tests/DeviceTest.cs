@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using CalveVia.Interop;
+using static CalveVia.Interop.CalFunctions;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -17,7 +17,7 @@ namespace CalveVia.Interop.Tests
     public abstract class DeviceTest : IDisposable
     {
         protected const uint Alpha = 1, Beta = 2;
-        protected const int Success = CalFunctions.CALVEVIA_SUCCESS;
+        protected const int Success = CALVEVIA_SUCCESS;
         protected readonly string Root = Path.GetFullPath("targets");
 
         protected delegate int Fill(IntPtr buffer, ref uint size);
@@ -27,13 +27,13 @@ namespace CalveVia.Interop.Tests
             if (Directory.Exists(Root)) Directory.Delete(Root, true);
             Directory.CreateDirectory(Path.Combine(Root, "alpha"));
             Directory.CreateDirectory(Path.Combine(Root, "beta"));
-            Assert.Equal(Success, CalFunctions.Initialize());
-            if (connect) Assert.Equal(Success, CalFunctions.EstablishConnection(Alpha));
+            Assert.Equal(Success, Initialize());
+            if (connect) Assert.Equal(Success, EstablishConnection(Alpha));
         }
 
         public void Dispose()
         {
-            CalFunctions.Uninitialize();
+            Uninitialize();
             Directory.Delete(Root, true);
         }
 
@@ -43,16 +43,13 @@ namespace CalveVia.Interop.Tests
         protected static byte[] Fetch(Fill fill)
         {
             uint size = 0;
-            Assert.Equal(CalFunctions.CALVEVIA_STATUS_INVALID_ARG, fill(IntPtr.Zero, ref size));
+            Assert.Equal(CALVEVIA_STATUS_INVALID_ARG, fill(IntPtr.Zero, ref size));
             IntPtr buffer = Marshal.AllocHGlobal((int)size + 1);
-            try
-            {
-                Assert.Equal(Success, fill(buffer, ref size));
-                var bytes = new byte[size];
-                Marshal.Copy(buffer, bytes, 0, (int)size);
-                return bytes;
-            }
-            finally { Marshal.FreeHGlobal(buffer); }
+            Assert.Equal(Success, fill(buffer, ref size));
+            var bytes = new byte[size];
+            Marshal.Copy(buffer, bytes, 0, (int)size);
+            Marshal.FreeHGlobal(buffer);
+            return bytes;
         }
 
         protected static string Text(byte[] bytes) => Encoding.UTF8.GetString(bytes).TrimEnd('\0');

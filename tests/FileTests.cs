@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using CalveVia.Interop;
+using static CalveVia.Interop.CalFunctions;
 using Xunit;
 
 namespace CalveVia.Interop.Tests
@@ -11,7 +11,7 @@ namespace CalveVia.Interop.Tests
     public class FileTests : DeviceTest
     {
         private readonly List<uint> percents = new List<uint>();
-        private readonly CalFunctions.CalveVia_ProgressCallback progress;
+        private readonly CalveVia_ProgressCallback progress;
         private readonly string pc = Path.GetFullPath("pc");
 
         public FileTests() : base(connect: true)
@@ -27,20 +27,20 @@ namespace CalveVia.Interop.Tests
         [Fact]
         public void MovesFilesToFromAndWithinTheDevice()
         {
-            Assert.Equal(Success, CalFunctions.CopyFileToTarget(Alpha, Path.Combine(pc, "a.txt"), "/a.txt", false, progress, IntPtr.Zero));
+            Assert.Equal(Success, CopyFileToTarget(Alpha, Path.Combine(pc, "a.txt"), "/a.txt", false, progress, IntPtr.Zero));
             Assert.Equal(100u, percents.Last());
-            Assert.Equal(Success, CalFunctions.CopyFileWithInTarget(Alpha, "/a.txt", "/a2.txt", false, progress, IntPtr.Zero));
-            Assert.Equal(Success, CalFunctions.MoveFile(Alpha, "a2.txt", "/a3.txt", false, null, IntPtr.Zero));
-            Assert.Equal(Success, CalFunctions.CopyFileFromTarget(Alpha, "/a3.txt", Path.Combine(pc, "back.txt"), false, null, IntPtr.Zero));
+            Assert.Equal(Success, CopyFileWithInTarget(Alpha, "/a.txt", "/a2.txt", false, progress, IntPtr.Zero));
+            Assert.Equal(Success, MoveFile(Alpha, "a2.txt", "/a3.txt", false, null, IntPtr.Zero));
+            Assert.Equal(Success, CopyFileFromTarget(Alpha, "/a3.txt", Path.Combine(pc, "back.txt"), false, null, IntPtr.Zero));
             Assert.Equal("hello", File.ReadAllText(Path.Combine(pc, "back.txt")));
             Assert.False(File.Exists(OnAlpha("a2.txt")));
 
             percents.Clear();
-            Assert.Equal(Success, CalFunctions.CopyDirToTarget(Alpha, Path.Combine(pc, "folder"), "/folder", false, progress, IntPtr.Zero));
+            Assert.Equal(Success, CopyDirToTarget(Alpha, Path.Combine(pc, "folder"), "/folder", false, progress, IntPtr.Zero));
             Assert.Equal(new uint[] { 100, 100 }, percents);
-            Assert.Equal(Success, CalFunctions.CopyDirWithInTarget(Alpha, "/folder", "/folder2", false, null, IntPtr.Zero));
-            Assert.Equal(Success, CalFunctions.MoveDir(Alpha, "/folder2", "/folder3", false, null, IntPtr.Zero));
-            Assert.Equal(Success, CalFunctions.CopyDirFromTarget(Alpha, "/folder3", Path.Combine(pc, "back"), false, null, IntPtr.Zero));
+            Assert.Equal(Success, CopyDirWithInTarget(Alpha, "/folder", "/folder2", false, null, IntPtr.Zero));
+            Assert.Equal(Success, MoveDir(Alpha, "/folder2", "/folder3", false, null, IntPtr.Zero));
+            Assert.Equal(Success, CopyDirFromTarget(Alpha, "/folder3", Path.Combine(pc, "back"), false, null, IntPtr.Zero));
             Assert.Equal("ccc", File.ReadAllText(Path.Combine(pc, "back", "c.txt")));
             Assert.False(Directory.Exists(OnAlpha("folder2")));
         }
@@ -50,60 +50,57 @@ namespace CalveVia.Interop.Tests
         {
             bool exists = false;
             uint size = 0, count = 0;
-            Assert.Equal(Success, CalFunctions.CreateDir(Alpha, "/docs"));
+            Assert.Equal(Success, CreateDir(Alpha, "/docs"));
             File.WriteAllText(OnAlpha("docs/x.txt"), "12345");
             Directory.CreateDirectory(OnAlpha("docs/sub"));
             File.WriteAllText(OnAlpha("docs/sub/y.txt"), "123");
 
-            var list = Entries((IntPtr b, ref uint s) => CalFunctions.GetDirList(Alpha, "/docs", b, ref s, ref count));
+            var list = Entries((IntPtr b, ref uint s) => GetDirList(Alpha, "/docs", b, ref s, ref count));
             Assert.Equal(new[] { (2u, "sub"), (1u, "x.txt") }, list.Select(e => (e.Type, Text(e.Value))));
             Assert.Equal(2u, count);
-            Assert.Equal(Success, CalFunctions.GetDirSize(Alpha, "/docs", ref size));
+            Assert.Equal(Success, GetDirSize(Alpha, "/docs", ref size));
             Assert.Equal(8u, size);
-            Assert.Equal(Success, CalFunctions.GetFileSize(Alpha, "/docs/x.txt", ref size));
+            Assert.Equal(Success, GetFileSize(Alpha, "/docs/x.txt", ref size));
             Assert.Equal(5u, size);
 
-            IntPtr memory = Marshal.AllocHGlobal(Marshal.SizeOf<CalFunctions.CalveVia_FileAttributes>());
-            try
-            {
-                Assert.Equal(Success, CalFunctions.GetFileAttributes(Alpha, "/docs", memory));
-                var attributes = Marshal.PtrToStructure<CalFunctions.CalveVia_FileAttributes>(memory);
-                Assert.Equal(1ul, attributes.Flags);
-                Assert.Equal((ulong)new DateTimeOffset(Directory.GetLastWriteTimeUtc(OnAlpha("docs"))).ToUnixTimeSeconds(), attributes.CreateTime);
-            }
-            finally { Marshal.FreeHGlobal(memory); }
-            var space = Entries((IntPtr b, ref uint s) => CalFunctions.GetEFSInfo(Alpha, "/docs", b, ref s, ref count));
+            IntPtr memory = Marshal.AllocHGlobal(Marshal.SizeOf<CalveVia_FileAttributes>());
+            Assert.Equal(Success, GetFileAttributes(Alpha, "/docs", memory));
+            var attributes = Marshal.PtrToStructure<CalveVia_FileAttributes>(memory);
+            Marshal.FreeHGlobal(memory);
+            Assert.Equal(1ul, attributes.Flags);
+            Assert.Equal((ulong)new DateTimeOffset(Directory.GetLastWriteTimeUtc(OnAlpha("docs"))).ToUnixTimeSeconds(), attributes.CreateTime);
+            var space = Entries((IntPtr b, ref uint s) => GetEFSInfo(Alpha, "/docs", b, ref s, ref count));
             Assert.Equal(new[] { 1u, 2u }, space.Select(e => e.Type));
             Assert.True(BitConverter.ToUInt64(space[0].Value) >= BitConverter.ToUInt64(space[1].Value));
 
-            Assert.Equal(Success, CalFunctions.RenameDir(Alpha, "/docs", "/papers"));
-            Assert.Equal(Success, CalFunctions.RenameFile(Alpha, "/papers/x.txt", "/papers/z.txt"));
-            Assert.Equal(Success, CalFunctions.FileExists(Alpha, "/papers/z.txt", ref exists));
+            Assert.Equal(Success, RenameDir(Alpha, "/docs", "/papers"));
+            Assert.Equal(Success, RenameFile(Alpha, "/papers/x.txt", "/papers/z.txt"));
+            Assert.Equal(Success, FileExists(Alpha, "/papers/z.txt", ref exists));
             Assert.True(exists);
-            Assert.Equal(Success, CalFunctions.DeleteFile(Alpha, "/papers/z.txt"));
-            Assert.Equal(Success, CalFunctions.DeleteDir(Alpha, "/papers", true));
-            Assert.Equal(Success, CalFunctions.DirExists(Alpha, "/papers", ref exists));
+            Assert.Equal(Success, DeleteFile(Alpha, "/papers/z.txt"));
+            Assert.Equal(Success, DeleteDir(Alpha, "/papers", true));
+            Assert.Equal(Success, DirExists(Alpha, "/papers", ref exists));
             Assert.False(exists);
         }
 
         [Fact]
         public void FileErrors()
         {
-            Assert.Equal(CalFunctions.CALVEVIA_TARGET_NOT_CONNECTED, CalFunctions.CreateDir(Beta, "/docs"));
-            Assert.Equal(CalFunctions.CALVEVIA_FILE_BAD_PCFILETPATH, CalFunctions.CopyFileToTarget(Alpha, Path.Combine(pc, "none"), "/a", false, null, IntPtr.Zero));
-            Assert.Equal(CalFunctions.CALVEVIA_FILE_BAD_PCFOLDERPATH, CalFunctions.CopyDirToTarget(Alpha, Path.Combine(pc, "a.txt"), "/f", false, null, IntPtr.Zero));
-            Assert.Equal(CalFunctions.CALVEVIA_FILE_BAD_TARGETFILETPATH, CalFunctions.CopyFileFromTarget(Alpha, "/none", Path.Combine(pc, "n"), false, null, IntPtr.Zero));
-            Assert.Equal(CalFunctions.CALVEVIA_FILE_BAD_TARGETFOLDERTPATH, CalFunctions.MoveDir(Alpha, "/none", "/n", false, null, IntPtr.Zero));
+            Assert.Equal(CALVEVIA_TARGET_NOT_CONNECTED, CreateDir(Beta, "/docs"));
+            Assert.Equal(CALVEVIA_FILE_BAD_PCFILETPATH, CopyFileToTarget(Alpha, Path.Combine(pc, "none"), "/a", false, null, IntPtr.Zero));
+            Assert.Equal(CALVEVIA_FILE_BAD_PCFOLDERPATH, CopyDirToTarget(Alpha, Path.Combine(pc, "a.txt"), "/f", false, null, IntPtr.Zero));
+            Assert.Equal(CALVEVIA_FILE_BAD_TARGETFILETPATH, CopyFileFromTarget(Alpha, "/none", Path.Combine(pc, "n"), false, null, IntPtr.Zero));
+            Assert.Equal(CALVEVIA_FILE_BAD_TARGETFOLDERTPATH, MoveDir(Alpha, "/none", "/n", false, null, IntPtr.Zero));
 
             File.WriteAllText(OnAlpha("a.txt"), "old");
-            Assert.Equal(CalFunctions.CALVEVIA_FILE_TARGETFILE_ALREADYEXIST, CalFunctions.CopyFileToTarget(Alpha, Path.Combine(pc, "a.txt"), "/a.txt", false, null, IntPtr.Zero));
-            Assert.Equal(Success, CalFunctions.CopyFileToTarget(Alpha, Path.Combine(pc, "a.txt"), "/a.txt", true, null, IntPtr.Zero));
+            Assert.Equal(CALVEVIA_FILE_TARGETFILE_ALREADYEXIST, CopyFileToTarget(Alpha, Path.Combine(pc, "a.txt"), "/a.txt", false, null, IntPtr.Zero));
+            Assert.Equal(Success, CopyFileToTarget(Alpha, Path.Combine(pc, "a.txt"), "/a.txt", true, null, IntPtr.Zero));
             Assert.Equal("hello", File.ReadAllText(OnAlpha("a.txt")));
             Directory.CreateDirectory(OnAlpha("folder"));
-            Assert.Equal(CalFunctions.CALVEVIA_FILE_TARGETFOLDER_ALREADYEXIST, CalFunctions.CopyDirToTarget(Alpha, Path.Combine(pc, "folder"), "/folder", false, null, IntPtr.Zero));
+            Assert.Equal(CALVEVIA_FILE_TARGETFOLDER_ALREADYEXIST, CopyDirToTarget(Alpha, Path.Combine(pc, "folder"), "/folder", false, null, IntPtr.Zero));
 
             File.WriteAllText(OnAlpha("folder/f.txt"), "f");
-            Assert.Equal(CalFunctions.CALVEVIA_FAILURE, CalFunctions.DeleteDir(Alpha, "/folder", false));
+            Assert.Equal(CALVEVIA_FAILURE, DeleteDir(Alpha, "/folder", false));
             Assert.True(File.Exists(OnAlpha("folder/f.txt")));
         }
     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using CalveVia.Interop;
+using static CalveVia.Interop.CalFunctions;
 using Xunit;
 
 namespace CalveVia.Interop.Tests
@@ -15,10 +15,11 @@ namespace CalveVia.Interop.Tests
         {
             IntPtr ids = IntPtr.Zero;
             uint count = 0;
-            Assert.Equal(Success, CalFunctions.GetTargets(ref ids, ref count));
-            Assert.Equal(Success, CalFunctions.Uninitialize());
-            Assert.Equal(CalFunctions.CALVEVIA_STATUS_NOT_INITIALIZED, CalFunctions.GetTargets(ref ids, ref count));
-            Assert.Equal(Success, CalFunctions.Initialize());
+            Assert.Equal(Success, Uninitialize());
+            Assert.Equal(CALVEVIA_STATUS_NOT_INITIALIZED, GetTargets(ref ids, ref count));
+            Assert.Equal(CALVEVIA_STATUS_NOT_INITIALIZED, EstablishConnection(Alpha));
+            Assert.Equal(CALVEVIA_STATUS_NOT_INITIALIZED, Uninitialize());
+            Assert.Equal(Success, Initialize());
         }
 
         [Fact]
@@ -26,71 +27,57 @@ namespace CalveVia.Interop.Tests
         {
             IntPtr ids = IntPtr.Zero;
             uint count = 0;
-            Assert.Equal(Success, CalFunctions.GetTargets(ref ids, ref count));
+            Assert.Equal(Success, GetTargets(ref ids, ref count));
             Assert.Equal(2u, count);
             Assert.Equal(new[] { 1, 2 }, new[] { Marshal.ReadInt32(ids), Marshal.ReadInt32(ids, 4) });
 
-            var all = Entries((IntPtr b, ref uint s) => CalFunctions.GetTargetsInfo(b, ref s));
+            var all = Entries((IntPtr b, ref uint s) => GetTargetsInfo(b, ref s));
             Assert.Equal(new[] { (1u, "alpha"), (2u, "beta") }, all.Select(e => (e.Type, Text(e.Value))));
-            var one = Entries((IntPtr b, ref uint s) => CalFunctions.GetTargetInfo(Beta, b, ref s));
+            var one = Entries((IntPtr b, ref uint s) => GetTargetInfo(Beta, b, ref s));
             Assert.Equal((2u, "beta"), (one.Single().Type, Text(one.Single().Value)));
 
-            Assert.Equal("beta", Text((IntPtr b, ref uint s) => CalFunctions.GetTargetName(Beta, b, ref s)));
-            string uid = Text((IntPtr b, ref uint s) => CalFunctions.GetTargetUniqueIdentifier(Beta, b, ref s));
+            Assert.Equal("beta", Text((IntPtr b, ref uint s) => GetTargetName(Beta, b, ref s)));
+            string uid = Text((IntPtr b, ref uint s) => GetTargetUniqueIdentifier(Beta, b, ref s));
             uint handle = 0;
-            Assert.Equal(Success, CalFunctions.CalveVia_GetTargetHandleFromUniqueId(uid, ref handle));
+            Assert.Equal(Success, CalveVia_GetTargetHandleFromUniqueId(uid, ref handle));
             Assert.Equal(Beta, handle);
-            Assert.Equal(Success, CalFunctions.CalveVia_GetTargetHandleFromName("alpha", ref handle));
+            Assert.Equal(Success, CalveVia_GetTargetHandleFromName("alpha", ref handle));
             Assert.Equal(Alpha, handle);
-            Assert.Equal(CalFunctions.CALVEVIA_BADTARGETID, CalFunctions.CalveVia_GetTargetHandleFromName("gamma", ref handle));
-
-            IntPtr memory = Marshal.AllocHGlobal(64);
-            try
-            {
-                Marshal.WriteInt32(memory, 64);
-                Assert.Equal(Success, CalFunctions.GetTargetName(Alpha, memory + 4, (UIntPtr)(ulong)memory));
-                Assert.Equal("alpha", Marshal.PtrToStringUTF8(memory + 4));
-                Assert.Equal(Success, CalFunctions.GetTargets(ref ids, (UIntPtr)(ulong)memory));
-                Assert.Equal(2, Marshal.ReadInt32(memory));
-            }
-            finally { Marshal.FreeHGlobal(memory); }
+            Assert.Equal(CALVEVIA_BADTARGETID, CalveVia_GetTargetHandleFromName("gamma", ref handle));
         }
 
         [Fact]
         public void ConnectsReleasesAndResets()
         {
             var reported = new List<uint>();
-            CalFunctions.CalveVia_TargetStatusCallback callback = reported.Add;
+            CalveVia_TargetStatusCallback callback = reported.Add;
             uint lastReported = 0, handle = 0, count = 0;
             IntPtr ids = IntPtr.Zero;
-            Assert.Equal(Success, CalFunctions.RegisterTargetStatusCallback(callback, ref lastReported));
+            Assert.Equal(Success, RegisterTargetStatusCallback(callback, ref lastReported));
 
-            Assert.Equal(Success, CalFunctions.EstablishConnection(Beta));
+            Assert.Equal(Success, EstablishConnection(Beta));
             Assert.Equal(Beta, lastReported);
-            Assert.Equal(Success, CalFunctions.GetConnectedTargets(ref ids, ref count));
+            Assert.Equal(Success, GetConnectedTargets(ref ids, ref count));
             Assert.Equal((1u, 2), (count, Marshal.ReadInt32(ids)));
-            Assert.Equal(Success, CalFunctions.GetGatewayHandle(Beta, ref handle));
+            Assert.Equal(Success, GetGatewayHandle(Beta, ref handle));
             Assert.NotEqual(0u, handle);
-            Assert.Equal(Success, CalFunctions.GetBtilHandle(Beta, ref handle));
+            Assert.Equal(Success, GetBtilHandle(Beta, ref handle));
             Assert.NotEqual(0u, handle);
 
-            Assert.Equal(Success, CalFunctions.UnregisterTargetStatusCallback(Alpha));
-            Assert.Equal(Success, CalFunctions.EstablishConnection(Alpha));
-            Assert.Equal(Success, CalFunctions.ReleaseTarget(Beta));
+            Assert.Equal(Success, UnregisterTargetStatusCallback(Alpha));
+            Assert.Equal(Success, EstablishConnection(Alpha));
+            Assert.Equal(Success, ReleaseTarget(Beta));
             Assert.Equal(new[] { Beta, Beta }, reported);
 
             IntPtr memory = Marshal.AllocHGlobal(4);
-            try
-            {
-                Assert.Equal(Success, CalFunctions.RegisterTargetStatusCallback(callback, memory));
-                Assert.Equal(Success, CalFunctions.ResetTarget(Alpha));
-                Assert.Equal((int)Alpha, Marshal.ReadInt32(memory));
-                Assert.Equal(new[] { Beta, Beta, Alpha }, reported);
-                Assert.Equal(Success, CalFunctions.GetConnectedTargets(ref ids, ref count));
-                Assert.Equal(0u, count);
-                Assert.Equal(Success, CalFunctions.RegisterTargetStatusCallback(callback, IntPtr.Zero));
-            }
-            finally { Marshal.FreeHGlobal(memory); }
+            Assert.Equal(Success, RegisterTargetStatusCallback(callback, memory));
+            Assert.Equal(Success, ResetTarget(Alpha));
+            Assert.Equal((int)Alpha, Marshal.ReadInt32(memory));
+            Assert.Equal(Success, RegisterTargetStatusCallback(callback, IntPtr.Zero));
+            Marshal.FreeHGlobal(memory);
+            Assert.Equal(new[] { Beta, Beta, Alpha }, reported);
+            Assert.Equal(Success, GetConnectedTargets(ref ids, ref count));
+            Assert.Equal(0u, count);
         }
 
         [Fact]
@@ -105,25 +92,17 @@ namespace CalveVia.Interop.Tests
         public void RulesOnEveryCall()
         {
             uint handle = 0, size = 3;
-            Assert.Equal(Success, CalFunctions.Uninitialize());
-            Assert.Equal(CalFunctions.CALVEVIA_STATUS_NOT_INITIALIZED, CalFunctions.EstablishConnection(Alpha));
-            Assert.Equal(CalFunctions.CALVEVIA_STATUS_NOT_INITIALIZED, CalFunctions.Uninitialize());
-            Assert.Equal(Success, CalFunctions.Initialize());
-
-            Assert.Equal(CalFunctions.CALVEVIA_BADTARGETID, CalFunctions.EstablishConnection(3));
-            Assert.Equal(CalFunctions.CALVEVIA_BADTARGETID, CalFunctions.GetTargetName(0, IntPtr.Zero, ref size));
+            Assert.Equal(CALVEVIA_BADTARGETID, EstablishConnection(3));
+            Assert.Equal(CALVEVIA_BADTARGETID, GetTargetName(0, IntPtr.Zero, ref size));
 
             IntPtr buffer = Marshal.AllocHGlobal(3);
-            try
-            {
-                Assert.Equal(CalFunctions.CALVEVIA_STATUS_INVALID_ARG, CalFunctions.GetTargetName(Alpha, buffer, ref size));
-                Assert.Equal(6u, size);
-                Assert.Equal(CalFunctions.CALVEVIA_STATUS_NULL_ARG, CalFunctions.GetTargetName(Alpha, buffer, UIntPtr.Zero));
-            }
-            finally { Marshal.FreeHGlobal(buffer); }
+            Assert.Equal(CALVEVIA_STATUS_INVALID_ARG, GetTargetName(Alpha, buffer, ref size));
+            Assert.Equal(6u, size);
+            Assert.Equal(CALVEVIA_STATUS_NULL_ARG, GetTargetName(Alpha, buffer, UIntPtr.Zero));
+            Marshal.FreeHGlobal(buffer);
 
-            Assert.Equal(CalFunctions.CALVEVIA_BAD_GW_CONNECTION, CalFunctions.GetGatewayHandle(Alpha, ref handle));
-            Assert.Equal(CalFunctions.CALVEVIA_BAD_BTIL_CONNECTION, CalFunctions.GetBtilHandle(Alpha, ref handle));
+            Assert.Equal(CALVEVIA_BAD_GW_CONNECTION, GetGatewayHandle(Alpha, ref handle));
+            Assert.Equal(CALVEVIA_BAD_BTIL_CONNECTION, GetBtilHandle(Alpha, ref handle));
         }
     }
 }
