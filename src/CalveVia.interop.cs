@@ -297,7 +297,7 @@ namespace CalveVia.Interop
 
         /// <summary>
         /// This overload lets the caller supply the version buffer and its byte size through
-        /// versionSize. The ref string overload instead leaves buffer allocation to the marshaler.
+        /// versionSize. The ref string overload instead allocates the buffer from its string.
         /// </summary>
         [DllImport("CalveVia.dll", EntryPoint = "CalveVia_GetFeatureVersion", CallingConvention = CallingConvention.Cdecl)]
         public static extern int GetFeatureVersion(uint targetId, [MarshalAs(UnmanagedType.LPStr)]string featureName, IntPtr version, ref uint versionSize, [MarshalAs(UnmanagedType.LPStr)]string collection);
