@@ -446,7 +446,7 @@ namespace CalveVia.Interop
         [DllImport("CalveVia.dll", EntryPoint = "CalveVia_GetFileSize", CallingConvention = CallingConvention.Cdecl)]
         public static extern int GetFileSize(uint nTargetID, [MarshalAs(UnmanagedType.LPStr)]string cpszDestfilePath, ref uint nFileSize);
         [DllImport("CalveVia.dll", EntryPoint = "CalveVia_GetDirSize", CallingConvention = CallingConvention.Cdecl)]
-        public static extern int GetDirSize(uint nTargetID, [MarshalAs(UnmanagedType.LPStr)]string cpszDesDirtPath, ref uint nDirSize);
+        public static extern int GetDirSize(uint nTargetID, [MarshalAs(UnmanagedType.LPStr)]string cpszDestDirPath, ref uint nDirSize);
 
         /// <summary>
         /// The three ulong fields are read from a caller-allocated IntPtr block of 3 * 8 = 24
@@ -465,7 +465,7 @@ namespace CalveVia.Interop
         [DllImport("CalveVia.dll", EntryPoint = "CalveVia_FileExists", CallingConvention = CallingConvention.Cdecl)]
         public static extern int FileExists(uint nTargetID, [MarshalAs(UnmanagedType.LPStr)]string cpszDestFilePath, ref bool ret);
         [DllImport("CalveVia.dll", EntryPoint = "CalveVia_DirExists", CallingConvention = CallingConvention.Cdecl)]
-        public static extern int DirExists(uint nTargetID, [MarshalAs(UnmanagedType.LPStr)]string cpszDestFilePath, ref bool ret);
+        public static extern int DirExists(uint nTargetID, [MarshalAs(UnmanagedType.LPStr)]string cpszDestDirPath, ref bool ret);
         /// <summary>
         /// DirList_TLV is a caller-owned buffer. BufferSize and EntryCount are in/out through ref,
         /// as in GetCollections.
@@ -473,7 +473,7 @@ namespace CalveVia.Interop
         [DllImport("CalveVia.dll", EntryPoint = "CalveVia_GetDirList", CallingConvention = CallingConvention.Cdecl)]
         public static extern int GetDirList(uint nTargetID, [MarshalAs(UnmanagedType.LPStr)]string cpszDestPath, IntPtr DirList_TLV, ref uint BufferSize, ref uint EntryCount);
         [DllImport("CalveVia.dll", EntryPoint = "CalveVia_GetEFSInfo", CallingConvention = CallingConvention.Cdecl)]
-        public static extern int GetEFSInfo(uint nTargetID, [MarshalAs(UnmanagedType.LPStr)]string cpszDestPath, IntPtr DirList_TLV, ref uint BufferSize, ref uint EntryCount);
+        public static extern int GetEFSInfo(uint nTargetID, [MarshalAs(UnmanagedType.LPStr)]string cpszDestPath, IntPtr EFSInfo_TLV, ref uint BufferSize, ref uint EntryCount);
 
         /*
         * Applet management services
